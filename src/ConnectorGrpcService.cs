@@ -398,7 +398,7 @@ namespace IxroRa.Qvx.QvxLibrary
 
             // Build an additional info dictionary to log the error
             var additionalInfo = new System.Collections.Generic.Dictionary<string, string>();
-            var status = new Status(StatusCode.Internal, errorMessage);
+            var status = new Status(StatusCode.Internal, exceptionErrorMessage);
 
             additionalInfo.Add("ExecuteState", executeState.ToString());
             additionalInfo.Add("gRPC StatusCode", status.StatusCode.ToString());
