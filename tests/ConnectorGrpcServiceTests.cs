@@ -91,7 +91,7 @@ namespace IxroRa.Qvx.QvxLibrary.Tests
             };
         }
 
-        private static async Task<(GetDataResponse Header, List<object[]> Rows)> Load(AsyncServerStreamingCall<DataChunk> call)
+        internal static async Task<(GetDataResponse Header, List<object[]> Rows)> Load(AsyncServerStreamingCall<DataChunk> call)
         {
             var header = GetDataResponse.Parser.ParseFrom((await call.ResponseHeadersAsync).GetValueBytes("x-garvovex-getdata-bin"));
             var rows = new List<object[]>();
