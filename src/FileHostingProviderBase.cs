@@ -129,9 +129,6 @@ namespace IxroRa.Qvx.QvxLibrary
                     }
                 }
             }
-            catch (Exception)
-            {
-            }
             finally
             {
                 // cleanup
@@ -209,9 +206,6 @@ namespace IxroRa.Qvx.QvxLibrary
                         throw new RpcException(new Status(StatusCode.InvalidArgument, error));
                     }
                 }
-            }
-            catch (Exception)
-            {
             }
             finally
             {

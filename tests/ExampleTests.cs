@@ -156,5 +156,15 @@ namespace IxroRa.Qvx.QvxLibrary.Tests
 
             Assert.Equal("first chunk, second chunk", chunks.Single().Data.ToStringUtf8());
         }
+
+        [Fact]
+        public async Task DownloadAndUpload_RefusedNameGiveNotFound()
+        {
+            var download = await Assert.ThrowsAsync<RpcException>(() => Download("missing.csv", 16));
+            var upload = await Assert.ThrowsAsync<RpcException>(() => Upload("../outside.txt"));
+
+            Assert.Equal(StatusCode.NotFound, download.StatusCode);
+            Assert.Equal(StatusCode.NotFound, upload.StatusCode);
+        }
     }
 }
