@@ -81,13 +81,13 @@ namespace IxroRa.Qvx.QvxLibrary.Tests
             servers.ForEach(server => server.KillAsync().Wait());
         }
 
-        private static DataRequest Request(FirstRowsOnly firstRowsOnly = null)
+        internal static DataRequest Request(string statement = "T", FirstRowsOnly firstRowsOnly = null)
         {
             return new DataRequest()
             {
                 Connection = new ConnectionInfo() { ConnectionString = "memory;" },
                 SessionInfo = new SessionInfo() { User = "engine-user" },
-                Parameters = new Parameters() { Statement = "T", FirstRowsOnly = firstRowsOnly },
+                Parameters = new Parameters() { Statement = statement, FirstRowsOnly = firstRowsOnly },
             };
         }
 
@@ -189,7 +189,7 @@ namespace IxroRa.Qvx.QvxLibrary.Tests
         {
             var source = SmallTable();
 
-            await Load(Serve(source).GetData(Request(new FirstRowsOnly() { HasValue = true, Value = 2 })));
+            await Load(Serve(source).GetData(Request(firstRowsOnly: new FirstRowsOnly() { HasValue = true, Value = 2 })));
 
             Assert.Equal(2, source.Options.RowLimit);
         }

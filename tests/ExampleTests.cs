@@ -76,14 +76,7 @@ namespace IxroRa.Qvx.QvxLibrary.Tests
         [Fact]
         public async Task GetData_LoadsACsvFile()
         {
-            var request = new DataRequest()
-            {
-                Connection = new ConnectionInfo(),
-                SessionInfo = new SessionInfo(),
-                Parameters = new Parameters() { Statement = "orders.csv" },
-            };
-
-            var (header, rows) = await ConnectorGrpcServiceTests.Load(connector.GetData(request));
+            var (header, rows) = await ConnectorGrpcServiceTests.Load(connector.GetData(ConnectorGrpcServiceTests.Request("orders.csv")));
 
             Assert.Equal(new[] { FieldAttrType.Integer, FieldAttrType.Ascii, FieldAttrType.Real, FieldAttrType.Date },
                 header.FieldInfo.Select(field => field.FieldAttributes.Type));
