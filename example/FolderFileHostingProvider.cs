@@ -63,7 +63,14 @@ namespace IxroRa.Qvx.QvxLibrary.Example
         {
             if (jobs.TryRemove(jobId, out var stream))
             {
+                var upload = stream.CanWrite;
                 stream.Dispose();
+
+                // A cancelled upload keeps no part of the file
+                if (cancel && upload)
+                {
+                    File.Delete(stream.Name);
+                }
             }
         }
 

@@ -73,18 +73,18 @@ namespace IxroRa.Qvx.QvxLibrary
 
             EngineCallContext engineCallContext = null;
 
-            if (grpcConfigInfo.MaxActiveReloads > 0 && activeReloadCount >= grpcConfigInfo.MaxActiveReloads)
+            lock (grpcConfigInfo)
             {
-                ThrowGetDataRejection(request, context);
+                if (grpcConfigInfo.MaxActiveReloads > 0 && activeReloadCount >= grpcConfigInfo.MaxActiveReloads)
+                {
+                    ThrowGetDataRejection(request, context);
+                }
+
+                ++activeReloadCount;
             }
 
             try
             {
-                lock (grpcConfigInfo)
-                {
-                    ++activeReloadCount;
-                }
-
                 engineCallContext = GrpcServiceUtils.GetEngineCallContext(request, context);
 
                 QvxLogger.Debug("reload-intialize", engineCallContext);
@@ -144,7 +144,7 @@ namespace IxroRa.Qvx.QvxLibrary
                         RowLimit = request.Parameters.FirstRowsOnly != null && request.Parameters.FirstRowsOnly.HasValue ? request.Parameters.FirstRowsOnly.Value : -1
                     });
 
-                if (tableMetadata == null)
+                if (fieldInfos == null)
                 {
                     getDataTask.ExecuteInfo.State = ExecuteState.GettingTableHeaders;
 
@@ -299,7 +299,7 @@ namespace IxroRa.Qvx.QvxLibrary
             catch (Exception e)
             {
                 string errorMessage = e.GetBaseException().Message;
-                result = "{ success: false, message: \"Unknown error\", detailMessage: \"" + errorMessage + "\" }";
+                result = "{ \"success\": false, \"message\": \"Unknown error\", \"detailMessage\": " + System.Text.Json.JsonSerializer.Serialize(errorMessage) + " }";
                 QvxLogger.Error("Error executing command", e);
             }
 

@@ -93,7 +93,11 @@ namespace IxroRa.Qvx.QvxLibrary
                             }
 
                             // Grab the chunk
-                            ReadByteRange(engineCallContext, downloadJobId, byteArray, fileStreamPosition, chunkSize, out var bytesWritten);
+                            if (!ReadByteRange(engineCallContext, downloadJobId, byteArray, fileStreamPosition, chunkSize, out var bytesWritten))
+                            {
+                                var error = $"Unable to read chunk #{chunkCount + 1} of file: {fileName}";
+                                throw new RpcException(new Status(StatusCode.Internal, error));
+                            }
 
                             using (var chunkStream = new MemoryStream(byteArray, 0, bytesWritten))
                             {
@@ -119,7 +123,7 @@ namespace IxroRa.Qvx.QvxLibrary
                         {
                             // Catch exceptions in the chunk processing while responding to the client
                             QvxLogger.Error($"Exception in writing response chunk: {ex.Message}", ex);
-                            continue; // Swallow the exception here and continue (don't often need to return an error to the client)
+                            throw; // The chunk is not sent, so the client is told the download failed
                         }
                     }
                     else
@@ -148,6 +152,7 @@ namespace IxroRa.Qvx.QvxLibrary
             IAsyncStreamReader<UploadRequest> requestStream)
         {
             var uploadJobId = Guid.Empty;
+            var cancel = true;
 
             try
             {
@@ -187,7 +192,11 @@ namespace IxroRa.Qvx.QvxLibrary
                         try
                         {
                             // Write the chunk to the specified by byte range
-                            WriteByteRange(engineCallContext, uploadJobId, uploadRequest.Chunk.Data.ToByteArray());
+                            if (!WriteByteRange(engineCallContext, uploadJobId, uploadRequest.Chunk.Data.ToByteArray()))
+                            {
+                                var error = $"Unable to write chunk #{chunkCount + 1} of file: {fileName}";
+                                throw new RpcException(new Status(StatusCode.Internal, error));
+                            }
 
                             chunkCount++;
                             QvxLogger.Debug($"gRPC FileHostingProvider - Read Chunk #{chunkCount} Complete (bytes: {uploadRequest.Chunk.Data.Length})");
@@ -197,7 +206,7 @@ namespace IxroRa.Qvx.QvxLibrary
                         {
                             // Catch exceptions in the chunk processing while responding to the client
                             QvxLogger.Error($"Exception in reading response chunk: {ex.Message}", ex);
-                            continue; // Swallow the exception here and continue (don't often need to return an error to the client)
+                            throw; // The chunk is not stored, so the upload fails and its job is cancelled
                         }
                     }
                     else
@@ -206,13 +215,15 @@ namespace IxroRa.Qvx.QvxLibrary
                         throw new RpcException(new Status(StatusCode.InvalidArgument, error));
                     }
                 }
+
+                cancel = false;
             }
             finally
             {
-                // cleanup
+                // cleanup - cancel the job unless every chunk was stored
                 if (uploadJobId != Guid.Empty)
                 {
-                    JobComplete(uploadJobId, false);
+                    JobComplete(uploadJobId, cancel);
                 }
             }
 

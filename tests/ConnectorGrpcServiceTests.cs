@@ -251,7 +251,7 @@ namespace IxroRa.Qvx.QvxLibrary.Tests
         {
             var response = await Serve(SmallTable()).ExecuteGenericCommandAsync(new RawGenericCommand() { Command = "<QvxRequest>" });
 
-            Assert.StartsWith("{ success: false, message: \"Unknown error\", detailMessage: \"", response.Data);
+            Assert.StartsWith("{ \"success\": false, \"message\": \"Unknown error\", \"detailMessage\": \"", response.Data);
             Assert.Contains("Unexpected end of file", response.Data);
         }
 

@@ -22,7 +22,7 @@ namespace IxroRa.Qvx.QvxLibrary.Tests
         private readonly string folder = Directory.CreateTempSubdirectory().FullName;
         private readonly Server server;
         private readonly Connector.ConnectorClient connector;
-        private readonly HostedDrive.HostedDriveClient drive;
+        private HostedDrive.HostedDriveClient drive;
 
         public ExampleTests()
         {
@@ -39,6 +39,26 @@ namespace IxroRa.Qvx.QvxLibrary.Tests
         {
             server.KillAsync().Wait();
             Directory.Delete(folder, true);
+        }
+
+        /// <summary>
+        /// The example's file host over a store that fails: no read succeeds, and a chunk
+        /// reading "fail" is not written.
+        /// </summary>
+        private class FailingStore : FolderFileHostingProvider
+        {
+            public FailingStore(string folder) : base(folder) { }
+
+            public override bool ReadByteRange(EngineCallContext engineCallContext, Guid downloadJobId, byte[] buffer, int startPosition, int bufferSize, out int bytesWritten)
+            {
+                bytesWritten = 0;
+                return false;
+            }
+
+            public override bool WriteByteRange(EngineCallContext engineCallContext, Guid duploadJobId, byte[] buffer)
+            {
+                return Encoding.UTF8.GetString(buffer) == "fail" ? throw new IOException("disk full") : base.WriteByteRange(engineCallContext, duploadJobId, buffer);
+            }
         }
 
         private async Task<List<DownloadResponse.Types.Chunk>> Download(string fileName, int length)
@@ -158,6 +178,25 @@ namespace IxroRa.Qvx.QvxLibrary.Tests
 
             Assert.Equal(StatusCode.NotFound, download.StatusCode);
             Assert.Equal(StatusCode.NotFound, upload.StatusCode);
+        }
+
+        [Fact]
+        public async Task DownloadAndUpload_FailingStoreFailsTheCallAndKeepsNoFile()
+        {
+            var failingServer = new Server()
+            {
+                Services = { HostedDrive.BindService(new ConnectorFileHostingGrpcService(new GrpcConfigInfo(), new FailingStore(folder))) },
+                Ports = { new ServerPort("127.0.0.1", 0, ServerCredentials.Insecure) },
+            };
+            failingServer.Start();
+            drive = new HostedDrive.HostedDriveClient(new Channel("127.0.0.1", failingServer.Ports.First().BoundPort, ChannelCredentials.Insecure));
+
+            var download = await Assert.ThrowsAsync<RpcException>(() => Download("orders.csv", 16));
+            await Assert.ThrowsAsync<RpcException>(() => Upload("uploaded.txt", "first, ", "fail", "third"));
+            await failingServer.KillAsync();
+
+            Assert.Equal(StatusCode.Internal, download.StatusCode);
+            Assert.False(File.Exists(Path.Combine(folder, "uploaded.txt")));
         }
     }
 }
