@@ -53,9 +53,9 @@ namespace IxroRa.Qvx.QvxLibrary.Example
             return true;
         }
 
-        public override bool WriteByteRange(EngineCallContext engineCallContext, Guid duploadJobId, byte[] buffer)
+        public override bool WriteByteRange(EngineCallContext engineCallContext, Guid uploadJobId, byte[] buffer)
         {
-            jobs[duploadJobId].Write(buffer);
+            jobs[uploadJobId].Write(buffer);
             return true;
         }
 

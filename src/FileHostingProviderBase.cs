@@ -19,7 +19,7 @@ namespace IxroRa.Qvx.QvxLibrary
         public abstract bool RequestDownloadJob(EngineCallContext engineCallContext, GrpcRawConnectionInfo rawConnectionInfo, string fileName, out Guid downloadJobId);
         public abstract bool RequestUploadJob(EngineCallContext engineCallContext, GrpcRawConnectionInfo rawConnectionInfo, string fileName, out Guid uploadJobId);
         public abstract bool ReadByteRange(EngineCallContext engineCallContext, Guid downloadJobId, byte[] buffer, int startPosition, int bufferSize, out int bytesWritten);
-        public abstract bool WriteByteRange(EngineCallContext engineCallContext, Guid duploadJobId, byte[] buffer);
+        public abstract bool WriteByteRange(EngineCallContext engineCallContext, Guid uploadJobId, byte[] buffer);
         public abstract void JobComplete(Guid jobId, bool cancel);
         public abstract Capabilities GetCapabilities(EngineCallContext engineCallContext, GrpcRawConnectionInfo rawConnectionInfo);
         public abstract FileMeta GetFileMetadata(EngineCallContext engineCallContext, GrpcRawConnectionInfo rawConnectionInfo, string fileName);

@@ -55,9 +55,9 @@ namespace IxroRa.Qvx.QvxLibrary.Tests
                 return false;
             }
 
-            public override bool WriteByteRange(EngineCallContext engineCallContext, Guid duploadJobId, byte[] buffer)
+            public override bool WriteByteRange(EngineCallContext engineCallContext, Guid uploadJobId, byte[] buffer)
             {
-                return Encoding.UTF8.GetString(buffer) == "fail" ? throw new IOException("disk full") : base.WriteByteRange(engineCallContext, duploadJobId, buffer);
+                return Encoding.UTF8.GetString(buffer) == "fail" ? throw new IOException("disk full") : base.WriteByteRange(engineCallContext, uploadJobId, buffer);
             }
         }
 
