@@ -373,10 +373,10 @@ namespace IxroRa.Qvx.QvxLibrary
 
             data.FieldInfo.AddRange(fieldInfos);
 
-            Metadata trailers = new Metadata();
-            trailers.Add("x-garvovex-getdata-bin", data.ToByteArray());
+            Metadata headers = new Metadata();
+            headers.Add("x-garvovex-getdata-bin", data.ToByteArray());
 
-            await context.WriteResponseHeadersAsync(trailers);
+            await context.WriteResponseHeadersAsync(headers);
 
             return data.FieldInfo.Count;
         }
