@@ -391,8 +391,8 @@ namespace IxroRa.Qvx.QvxLibrary
         private void ThrowGetDataError(GetDataTask getDataTask, ServerCallContext context, EngineCallContext engineCallContext, Exception exception)
         {
             var errorMessage = exception.GetBaseException().Message;
-            var executeState = (ExecuteState)(getDataTask != null ?
-                (int)getDataTask.ExecuteInfo.State : (int)ExecuteState.NotStarted);
+            var executeState = getDataTask != null ?
+                getDataTask.ExecuteInfo.State : ExecuteState.NotStarted;
 
             string exceptionErrorMessage = $"Error loading data - state: {executeState} - {errorMessage}";
 

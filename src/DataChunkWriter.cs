@@ -592,7 +592,7 @@ namespace IxroRa.Qvx.QvxLibrary
 
         private bool IsStringType(FieldAttrType type)
         {
-            return type == FieldAttrType.Ascii; ;
+            return type == FieldAttrType.Ascii;
         }
 
         private bool IsIntegerType(FieldAttrType type)
